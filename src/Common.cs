@@ -24,6 +24,14 @@ namespace GardenData
     }
 
     /// <summary>
+    /// Class that represents an item
+    /// </summary>
+    [Serializable]
+    public class Item
+    {
+    }
+
+    /// <summary>
     /// Lives in the client and is handed to the server by reference, so the server calls Repeater
     /// through a proxy and the handlers run in the client's process.
     /// </summary>
