@@ -59,7 +59,7 @@ namespace GardenData
                       CompareExchange<AlterDelegate>(ref _alterEvent,
                                    newHandler, oldHandler);
                 }
-                while (startValue != oldHandler);
+                while ((object)startValue != (object)oldHandler);
             }
             remove
             {
@@ -79,7 +79,7 @@ namespace GardenData
                       CompareExchange<AlterDelegate>(ref _alterEvent,
                                    newHandler, oldHandler);
                 }
-                while (startValue != oldHandler);
+                while ((object)startValue != (object)oldHandler);
             }
         }
         /// <summary>
@@ -128,7 +128,7 @@ namespace GardenData
                       CompareExchange<AlterDelegateID>(ref _alterEventID,
                                    newHandler, oldHandler);
                 }
-                while (startValue != oldHandler);
+                while ((object)startValue != (object)oldHandler);
             }
             remove
             {
@@ -144,7 +144,7 @@ namespace GardenData
                       CompareExchange<AlterDelegateID>(ref _alterEventID,
                                    newHandler, oldHandler);
                 }
-                while (startValue != oldHandler);
+                while ((object)startValue != (object)oldHandler);
             }
         }
         /// <summary>
@@ -190,7 +190,7 @@ namespace GardenData
                       CompareExchange<AlterDelegateClient>(ref _alterEventClient,
                                    newHandler, oldHandler);
                 }
-                while (startValue != oldHandler);
+                while ((object)startValue != (object)oldHandler);
             }
             remove
             {
@@ -206,7 +206,7 @@ namespace GardenData
                       CompareExchange<AlterDelegateClient>(ref _alterEventClient,
                                    newHandler, oldHandler);
                 }
-                while (startValue != oldHandler);
+                while ((object)startValue != (object)oldHandler);
             }
         }
         /// <summary>
@@ -252,7 +252,7 @@ namespace GardenData
                       CompareExchange<AlterDelegateTable>(ref _alterEventTable,
                                    newHandler, oldHandler);
                 }
-                while (startValue != oldHandler);
+                while ((object)startValue != (object)oldHandler);
             }
             remove
             {
@@ -268,7 +268,7 @@ namespace GardenData
                       CompareExchange<AlterDelegateTable>(ref _alterEventTable,
                                    newHandler, oldHandler);
                 }
-                while (startValue != oldHandler);
+                while ((object)startValue != (object)oldHandler);
             }
         }
         /// <summary>

@@ -109,6 +109,36 @@ namespace GardenData.Tests
         }
 
         [Fact]
+        public void SubscriptionsAndRemovalsFromSeveralThreadsAreNoneLost()
+        {
+            foreach (Type type in Repeaters)
+            {
+                var r = (MarshalByRefObject)Activator.CreateInstance(type);
+                EventInfo e = type.GetEvents()[0];
+                int[] kept = { 0 }, removed = { 0 };
+                var threads = new Thread[8];
+                for (int n = 0; n < threads.Length; n++)
+                {
+                    threads[n] = new Thread(() =>
+                    {
+                        for (int i = 0; i < 1500; i++)
+                        {
+                            Delegate gone = Counter.For(e, removed);
+                            e.AddEventHandler(r, Counter.For(e, kept));
+                            e.AddEventHandler(r, gone);
+                            e.RemoveEventHandler(r, gone);
+                        }
+                    });
+                    threads[n].Start();
+                }
+                foreach (Thread t in threads)
+                    t.Join();
+                Server.Send(r);
+                Assert.Equal(new[] { 12000, 0 }, new[] { kept[0], removed[0] });
+            }
+        }
+
+        [Fact]
         public void RepeatersHeldByTheServerHaveNoLease()
         {
             foreach (Type type in Repeaters)
